@@ -98,7 +98,7 @@ namespace Kit_Studio_2017
             this.Close();
         }
 
-        private byte[] Slice(byte[] aBytes, int aStart, int aLength)
+        internal static byte[] Slice(byte[] aBytes, int aStart, int aLength)
         {
             return aBytes.Skip(aStart).Take(aLength).ToArray();
         }
@@ -548,7 +548,7 @@ namespace Kit_Studio_2017
             initialPopulation = false;
         }
 
-        private Color DecodeRGBColorValue(byte[] aBytes, SortedDictionary<string, object[]> kcom, string key)
+        internal static Color DecodeRGBColorValue(byte[] aBytes, SortedDictionary<string, object[]> kcom, string key)
         {
             // A key with a length other than 3 returns default(Color), which is transparent black.
             Color col = new Color();
@@ -578,7 +578,7 @@ namespace Kit_Studio_2017
             return sValue;
         }
 
-        private byte DecodeByteValue(byte[] aBytes, SortedDictionary<string, object[]> kcom, string key)
+        internal static byte DecodeByteValue(byte[] aBytes, SortedDictionary<string, object[]> kcom, string key)
         {
             int iByteValue = 0;
             int KITCONFIGVALLEN = (int)kcom[key][1];
