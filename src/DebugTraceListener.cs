@@ -13,7 +13,8 @@ namespace Kit_Studio_2017
         }
         public override void WriteLine(string message)
         {
-            Debugger.Break();
+            if (Debugger.IsAttached)
+                Debugger.Break();
         }
     }
 }

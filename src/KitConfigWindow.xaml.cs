@@ -947,7 +947,7 @@ namespace Kit_Studio_2017
                 { "collar",           new object[] {0x14, 1, -1,-1, Enumerable.Range(1,116).ToArray().Zip(Enumerable.Range(1,116).ToArray(), (key, value) => new KeyValuePair<int, int> (key, value )) } },         
                 { "tightKit",         new object[] {0x1B, 1,  7, 7, new Dictionary<int, string>() {
                                                                 { 0, "Off" }, {1, "On" }}.ToList()} },
-                { "shirtPattern",     new object[] {0x24, 1,  5, 7, Enumerable.Range(0, 7).ToArray().Zip(Enumerable.Range(0, 7).ToArray(), (key, value) => new KeyValuePair<int, int> (key, value ))} },         
+                { "shirtPattern",     new object[] {0x24, 1,  5, 7, Enumerable.Range(0, 8).ToArray().Zip(Enumerable.Range(0, 8).ToArray(), (key, value) => new KeyValuePair<int, int> (key, value ))} },         
                 { "winterCollar",     new object[] {0x15, 1, -1, -1, Enumerable.Range(1,116).ToArray().Zip(Enumerable.Range(1,116).ToArray(), (key, value) => new KeyValuePair<int, int> (key, value ))} },     
                 { "shortsModel",      new object[] {0x03, 1, -1, -1, Enumerable.Range(0,18).ToArray().Zip(Enumerable.Range(0,18).ToArray(), (key, value) => new KeyValuePair<int, int> (key, value ))} },   
                 { "name",             new object[] {0x1E, 1,  0, 0, new Dictionary<int, string>() {

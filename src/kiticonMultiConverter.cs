@@ -77,6 +77,7 @@ namespace Kit_Studio_2017
 
             // write pixels with intensities
             newone.WritePixels(new Int32Rect(0, 0, frametest.PixelWidth, frametest.PixelHeight), imageBGRA, frametest.PixelWidth * 4, 0);
+            streamInfo.Stream.Dispose();
 
             // freeze so it can be seen in the many places
 

@@ -72,6 +72,7 @@ namespace Kit_Studio_2017
         Settings.Default.Save();
         txtUniformRootFolder.Text = Settings.Default.uniformRoot;
       }
+      dlg.Dispose();
     }
   }
 }

@@ -15,7 +15,7 @@ namespace Microsoft.WindowsAPICodePack.Dialogs
         Cancel
     }
 
-    public class CommonOpenFileDialog
+    public class CommonOpenFileDialog : IDisposable
     {
         public string Title { get; set; }
         public bool IsFolderPicker { get; set; }
@@ -30,19 +30,23 @@ namespace Microsoft.WindowsAPICodePack.Dialogs
         public bool ShowPlacesList { get; set; }
         public string FileName { get; private set; }
 
+        private readonly FolderBrowserDialog folderBrowser = new FolderBrowserDialog();
+
         public CommonFileDialogResult ShowDialog(Window ownerWindow)
         {
-            using (FolderBrowserDialog dlg = new FolderBrowserDialog())
+            folderBrowser.Description = Title;
+            folderBrowser.SelectedPath = InitialDirectory;
+            if (folderBrowser.ShowDialog(new OwnerHandle { Handle = new WindowInteropHelper(ownerWindow).Handle }) != DialogResult.OK)
             {
-                dlg.Description = Title;
-                dlg.SelectedPath = InitialDirectory;
-                if (dlg.ShowDialog(new OwnerHandle { Handle = new WindowInteropHelper(ownerWindow).Handle }) != DialogResult.OK)
-                {
-                    return CommonFileDialogResult.Cancel;
-                }
-                FileName = dlg.SelectedPath;
-                return CommonFileDialogResult.Ok;
+                return CommonFileDialogResult.Cancel;
             }
+            FileName = folderBrowser.SelectedPath;
+            return CommonFileDialogResult.Ok;
+        }
+
+        public void Dispose()
+        {
+            folderBrowser.Dispose();
         }
 
         private class OwnerHandle : System.Windows.Forms.IWin32Window
