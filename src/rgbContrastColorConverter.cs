@@ -20,11 +20,11 @@ namespace Kit_Studio_2017
 
             if (avg >= 128)
             {
-                return new SolidColorBrush(System.Windows.Media.Color.FromRgb(0, 0, 0));
+                return new SolidColorBrush(Colors.Black);
             }
             else
             {
-                return new SolidColorBrush(System.Windows.Media.Color.FromRgb(255, 255, 255));
+                return new SolidColorBrush(Colors.White);
             }
         }
 
