@@ -28,17 +28,16 @@ namespace Kit_Studio_2017
             InitializeComponent();
 
             // Esc. to close window
-            this.PreviewKeyDown += new System.Windows.Input.KeyEventHandler(HandleEsc);
+            this.PreviewKeyDown += new KeyEventHandler(HandleEsc);
 
             BinFileName = binFileName;
             BinFilePath = binFilePath;
             TeamID = teamID;
             TeamName = teamName;
             KCS = new KitConfigStruct();
-            initialPopulation = true;
 
             Title = String.Format("Configuring kit {0} - {1}", 
-                BinFileName, (teamName.Length > 0 ? teamName : "")
+                BinFileName, TeamName
             );
         }
 
@@ -55,11 +54,10 @@ namespace Kit_Studio_2017
             this.Close();
         }
 
-        private void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
+        private void Window_Closing(object sender, CancelEventArgs e)
         {
-            MessageBoxResult mbr = MessageBoxResult.None;
-            mbr = MessageBoxResult.Yes;
-            if (changesMade == true && isSaved != true)
+            MessageBoxResult mbr = MessageBoxResult.Yes;
+            if (changesMade && !isSaved)
             {
                 mbr = MessageBox.Show("You haven't saved your changes. Do you really want to exit?", 
                     "WARNING",
@@ -171,7 +169,6 @@ namespace Kit_Studio_2017
         {
             // Alpha is dropped from the file. Only R, G and B are stored, as three bytes in that
             // order.
-            newColor.A = 0xFF;
             byte[] colorValue = new byte[] { newColor.R, newColor.G, newColor.B };
             Buffer.BlockCopy(colorValue, 0, aBytes, aStart, 3);
             return aBytes;
@@ -222,7 +219,7 @@ namespace Kit_Studio_2017
                 {
                     // A two-byte plain value is written as a UInt16 built from a byte, so the high
                     // byte is always zero.
-                    byte[] newByte = BitConverter.GetBytes(UInt16.Parse(newVal.ToString()));
+                    byte[] newByte = BitConverter.GetBytes((UInt16)newVal);
                     Buffer.BlockCopy(newByte, 0, aBytes, aStart, 2);
                 }
                 else
@@ -478,7 +475,7 @@ namespace Kit_Studio_2017
             cb.SelectedValue = val;
             if (cb.SelectedValue == null)
             {
-                UIElement uie = System.Windows.Media.VisualTreeHelper.GetParent(cb) as UIElement;
+                UIElement uie = VisualTreeHelper.GetParent(cb) as UIElement;
                 if (uie is WrapPanel)
                 {
                     (uie as WrapPanel).Background = new SolidColorBrush(Color.FromRgb(237, 67, 55));
@@ -661,7 +658,7 @@ namespace Kit_Studio_2017
         /// An event counts as a change only when the colour really differs, including a switch
         /// between null and a value.
         /// </summary>
-        private void Master_ColorPicker_SelectedColorChanged(object sender, RoutedPropertyChangedEventArgs<System.Nullable<Color>> e)
+        private void Master_ColorPicker_SelectedColorChanged(object sender, RoutedPropertyChangedEventArgs<Color?> e)
         {
             if (!initialPopulation)
             {
@@ -675,7 +672,7 @@ namespace Kit_Studio_2017
             }
         }
 
-        private void Master_TextBox_TextChanged(object sender, System.Windows.Controls.TextChangedEventArgs e)
+        private void Master_TextBox_TextChanged(object sender, TextChangedEventArgs e)
         {
             // ColorPicker text boxes also raise TextChanged. They are skipped here because colour
             // changes are handled by the colour handler.
@@ -687,7 +684,7 @@ namespace Kit_Studio_2017
             }
         }
 
-        private void Master_ComboBox_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+        private void Master_ComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             // Any selection change after loading marks the form dirty, even one made in code, such
             // as the cbShirtModel handler resetting cbTightKit.
@@ -703,7 +700,7 @@ namespace Kit_Studio_2017
             if (e.AddedItems.Count == 0) { return; }
             if (dobj is ComboBox)
             {
-                UIElement uie = System.Windows.Media.VisualTreeHelper.GetParent(dobj) as UIElement;
+                UIElement uie = VisualTreeHelper.GetParent(dobj) as UIElement;
                 if (uie is WrapPanel)
                 {
                     (uie as WrapPanel).Background = SystemColors.WindowBrush;
