@@ -200,12 +200,12 @@ namespace Kit_Studio_2017
                 }
                 else
                 {
-                    int kABitLen = KITCONFIGVALEND - KITCONFIGVALSTART + 1;
+                    int bitLength = KITCONFIGVALEND - KITCONFIGVALSTART + 1;
                     // The mask covers bits start..end and XOR with 255 inverts it, so only that
                     // field is cleared. Example: start 5, end 7 gives 3 bits, mask 7 << 5 = 0xE0,
                     // clearByte 0x1F. Shift binds tighter than XOR, so the expression reads as
                     // ((2^len - 1) << start) ^ 255.
-                    int clearByte = (int)Math.Pow(2, kABitLen) - 1 << KITCONFIGVALSTART ^ 255;
+                    int clearByte = (int)Math.Pow(2, bitLength) - 1 << KITCONFIGVALSTART ^ 255;
                     // newVal is shifted into place without masking to the field width, so a value
                     // wider than the field spills into neighbouring bits. The combo lists keep
                     // values inside each field's range, for example 0..7 for shirtPattern's 3
@@ -224,11 +224,11 @@ namespace Kit_Studio_2017
                 }
                 else
                 {
-                    int kDBitLen = KITCONFIGVALEND - KITCONFIGVALSTART + 1;
+                    int bitLength = KITCONFIGVALEND - KITCONFIGVALSTART + 1;
                     // Same as the one-byte case but on a 16-bit little-endian word, so a field can
                     // cross the byte boundary. Example: backNumberSize at 0x18, bits 6..9, mask
                     // 0xF << 6 = 0x03C0, clearWord 0xFC3F.
-                    int clearWord = (int)Math.Pow(2, kDBitLen) - 1 << KITCONFIGVALSTART ^ 65535;
+                    int clearWord = (int)Math.Pow(2, bitLength) - 1 << KITCONFIGVALSTART ^ 65535;
                     UInt16 existingWord = BitConverter.ToUInt16(aBytes, aStart);
                     // BitConverter uses the machine's byte order, which is little-endian on the
                     // .NET Framework desktop targets this runs on. The stored layout depends on
@@ -590,11 +590,11 @@ namespace Kit_Studio_2017
                 }
                 else
                 {
-                    int kABitLen = KITCONFIGVALEND - KITCONFIGVALSTART + 1;
+                    int bitLength = KITCONFIGVALEND - KITCONFIGVALSTART + 1;
                     // Extracts bits start..end and shifts them down to bit 0. Example: nameSize at
                     // 0x1D, bits 1..5, mask 0x3E; a byte of 0x2A gives (0x2A & 0x3E) >> 1 = 21.
-                    int kAvalMask = (int)Math.Pow(2, kABitLen) - 1 << KITCONFIGVALSTART;
-                    iByteValue = (aBytes[0] & kAvalMask) >> KITCONFIGVALSTART;
+                    int valueMask = (int)Math.Pow(2, bitLength) - 1 << KITCONFIGVALSTART;
+                    iByteValue = (aBytes[0] & valueMask) >> KITCONFIGVALSTART;
                 }
             }
             else if (KITCONFIGVALLEN == 2)
@@ -608,11 +608,11 @@ namespace Kit_Studio_2017
                 else
                 {
                     UInt16 existingWord = BitConverter.ToUInt16(aBytes, 0);
-                    int kDBitLen = KITCONFIGVALEND - KITCONFIGVALSTART + 1;
+                    int bitLength = KITCONFIGVALEND - KITCONFIGVALSTART + 1;
                     // Word fields read bits across two adjacent bytes. Example: sbp_LeftShortY at
                     // 0x1E, bits 6..10, mask 0x1F << 6 = 0x07C0.
-                    int kDvalMask = (int)Math.Pow(2, kDBitLen) - 1 << KITCONFIGVALSTART;
-                    iByteValue = (existingWord & kDvalMask) >> KITCONFIGVALSTART;
+                    int valueMask = (int)Math.Pow(2, bitLength) - 1 << KITCONFIGVALSTART;
+                    iByteValue = (existingWord & valueMask) >> KITCONFIGVALSTART;
                 }
             }
 
