@@ -46,7 +46,7 @@ namespace Kit_Studio_2017
 
     private void btnChooseUniformRootFolder_Click(object sender, RoutedEventArgs e)
     {
-      string uniformRoot = Kit_Studio_2017.Properties.Settings.Default.uniformRoot;
+      string uniformRoot = Settings.Default.uniformRoot;
 
       CommonOpenFileDialog dlg = new CommonOpenFileDialog();
       dlg.Title = "Choose uniform root folder";
@@ -66,8 +66,7 @@ namespace Kit_Studio_2017
       // Passing this window as owner keeps the dialog modal to settings.
       if (dlg.ShowDialog(this) == CommonFileDialogResult.Ok)
       {
-        var folder = dlg.FileName;
-        Settings.Default.uniformRoot = folder;
+        Settings.Default.uniformRoot = dlg.FileName;
         // The choice is saved immediately, so Cancel or closing the window does not undo it.
         Settings.Default.Save();
         txtUniformRootFolder.Text = Settings.Default.uniformRoot;
